@@ -248,7 +248,7 @@ namespace JaldeRix
         /// Missing or null keys read as an empty string; L likewise returns 0 for a missing or
         /// non-numeric value.
         /// </summary>
-        private static string S(Dictionary<string, object> o, string k)
+        internal static string S(Dictionary<string, object> o, string k)
         {
             object v;
             return o != null && o.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : "";

@@ -424,7 +424,8 @@ namespace JaldeRix
         {
             try
             {
-                while (running)
+                // Ends with its connection, so that it takes no notification meant for a later one.
+                while (running && s.CanWrite)
                 {
                     byte[] evt;
                     try { evt = device.TakeNotification(200); }
