@@ -435,9 +435,10 @@ namespace JaldeRix
                         Urb u = null;
                         lock (sendLock)
                         {
-                            if (intrIn.Count > 0) u = intrIn.Dequeue();
-                            // continue inside the lock also releases it; with no parked URB the
-                            // event waits in intrPending for the next endpoint-3 URB.
+                            if (s.CanWrite && intrIn.Count > 0) u = intrIn.Dequeue();
+                            // continue inside the lock also releases it; with no parked URB, or
+                            // this connection closed, the event waits in intrPending for the next
+                            // endpoint-3 URB.
                             if (u == null) { intrPending = evt; continue; }
                         }
                         SendRet(s, 0x00000003, u.Seq, 1, u.Ep, 0, evt);
