@@ -64,7 +64,7 @@ namespace JaldeRix
                 resp = ReadJson();
             }
             catch (Exception ex) { log("手机未响应配对：" + ex.Message); }
-            finally { try { stream.ReadTimeout = 0; } catch { } }
+            finally { try { stream.ReadTimeout = Timeout.Infinite; } catch { } }
             if (resp == null) return false;
             string type = S(resp, "type");
             if (type != "welcome") { log("手机拒绝配对：" + S(resp, "error")); return false; }
@@ -120,7 +120,9 @@ namespace JaldeRix
                 if (type == "ping")
                 {
                     Dictionary<string, object> pong = new Dictionary<string, object>();
-                    pong["type"] = "pong"; WriteJson(pong);
+                    pong["type"] = "pong";
+                    try { WriteJson(pong); }
+                    catch (Exception ex) { log("手机连接结束: " + ex.Message); break; }
                 }
                 else if (type == "pong")
                 {
@@ -178,7 +180,6 @@ namespace JaldeRix
             {
                 WriteJson(req);
                 if (!p.Done.Wait(12000)) { log("手机响应超时"); return null; }
-                Pending removed; pending.TryRemove(id, out removed);
                 if (p.Reply == null) return null;
                 if (S(p.Reply, "card") != card.Token || S(p.Reply, "type") != "reply") return null;
                 object ok;
@@ -188,6 +189,7 @@ namespace JaldeRix
                 return CardInfo.Hex(S(p.Reply, "data"), 65535);
             }
             catch (Exception ex) { log("发送手机命令失败: " + ex.Message); return null; }
+            finally { Pending removed; pending.TryRemove(id, out removed); }
         }
 
         public void Close()

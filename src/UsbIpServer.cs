@@ -300,7 +300,7 @@ namespace JaldeRix
             {
                 // Cleared so URBs and replies left from an earlier connection are not paired with
                 // this one's.
-                bulkIn.Clear(); intrIn.Clear(); ccidReplies.Clear();
+                bulkIn.Clear(); intrIn.Clear(); ccidReplies.Clear(); intrPending = null;
             }
             // Each imported connection gets its own interrupt thread writing to the same stream.
             new Thread(() => InterruptLoop(s)) { IsBackground = true }.Start();
@@ -313,8 +313,17 @@ namespace JaldeRix
                 uint cmd = BE32(hdr, 0), seq = BE32(hdr, 4), dir = BE32(hdr, 12);
                 int ep = (int)BE32(hdr, 16), tlen = (int)BE32(hdr, 24);
                 byte[] setup = new byte[8]; Array.Copy(hdr, 40, setup, 0, 8);
-                // UNLINK (command 2) is answered at once with RET_UNLINK (4) and status 0.
-                if (cmd == 0x00000002) { SendRet(s, 0x00000004, seq, dir, ep, 0, null); continue; }
+                // UNLINK (command 2) drops the queued URB whose seq number is at offset 20 and is
+                // answered at once with RET_UNLINK (4) and status 0.
+                if (cmd == 0x00000002)
+                {
+                    lock (sendLock) foreach (Queue<Urb> q in new[] { bulkIn, intrIn })
+                    {
+                        Urb[] kept = q.ToArray(); q.Clear();
+                        foreach (Urb u in kept) if (u.Seq != BE32(hdr, 20)) q.Enqueue(u);
+                    }
+                    SendRet(s, 0x00000004, seq, dir, ep, 0, null); continue;
+                }
                 // Any command other than SUBMIT (1) is skipped after its header.
                 if (cmd != 0x00000001)
                 {
@@ -352,14 +361,16 @@ namespace JaldeRix
                             ThreadPool.QueueUserWorkItem(o =>
                             {
                                 byte[] rep;
-                                // If Execute throws, the catch queues a fixed 10-byte reply in its
-                                // place so a waiting bulk-IN URB still completes.
+                                // If Execute throws, the catch queues a 10-byte failure reply with
+                                // the command's slot and seq so a waiting bulk-IN URB still completes.
                                 try { rep = device.Execute((byte[])o); log("CCID 回复 " + rep[0].ToString("X2") + " len=" + (rep.Length - 10) + " status=" + rep[7].ToString("X2") + " err=" + rep[8].ToString("X2")); }
-                                catch (Exception ex) { log("CCID 处理异常: " + ex.Message); rep = new byte[]{0x81,0,0,0,0,0,0,0x42,0xFE,0}; }
+                                catch (Exception ex) { log("CCID 处理异常: " + ex.Message); rep = new byte[]{0x81,0,0,0,0,((byte[])o)[5],((byte[])o)[6],0x42,0xFE,0}; }
                                 // Enqueue and flush happen under the same lock as the endpoint-2
                                 // path, so whichever of reply or URB arrives second sends the
-                                // pair.
-                                lock (sendLock) { ccidReplies.Enqueue(rep); FlushBulkLocked(s); }
+                                // pair. A reply whose connection has closed is dropped, so that
+                                // no later connection's URB takes it.
+                                try { lock (sendLock) { if (s.CanWrite) { ccidReplies.Enqueue(rep); FlushBulkLocked(s); } } }
+                                catch (Exception ex) { log("USB/IP 连接结束: " + ex.Message); }
                             }, outData);
                         }
                 }
@@ -379,19 +390,18 @@ namespace JaldeRix
                     byte[] pending = null;
                     // The pending notification is taken under the lock, but sent outside it;
                     // SendRet takes the lock itself.
+                    // The URB is parked under the same lock, so that no notification can land in
+                    // intrPending between the check and the parking.
                     lock (sendLock)
                     {
                         if (intrPending != null) { pending = intrPending; intrPending = null; }
-                    }
-                    if (pending != null) SendRet(s, 0x00000003, seq, dir, ep, 0, pending);
-                    else
-                    {
-                        lock (sendLock)
+                        else
                         {
                             Urb u = new Urb(); u.Seq = seq; u.Ep = ep; u.Setup = setup;
                             intrIn.Enqueue(u);
                         }
                     }
+                    if (pending != null) SendRet(s, 0x00000003, seq, dir, ep, 0, pending);
                 }
                 else
                 {

@@ -19,6 +19,10 @@ namespace JaldeRix.Tests
     {
         public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
         public readonly PhoneSession Session;
+        /// <summary>
+        /// The session's end of the connection.
+        /// </summary>
+        public readonly TcpClient Client;
         private readonly TcpClient phone;
         private readonly BinaryReader reader;
 
@@ -26,12 +30,12 @@ namespace JaldeRix.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            TcpClient client = new TcpClient();
-            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            Client = new TcpClient();
+            Client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
             phone = listener.AcceptTcpClient();
             listener.Stop();
             reader = new BinaryReader(phone.GetStream());
-            Session = new PhoneSession(client, Log.Enqueue, cardChanged);
+            Session = new PhoneSession(Client, Log.Enqueue, cardChanged);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -112,6 +113,19 @@ namespace JaldeRix.Tests
                 phone.Pair("type", "welcome");
                 phone.Send("type", "ping");
                 phone.Read("pong");
+            }
+        }
+
+        [Fact]
+        public void FailedPongEndsSession()
+        {
+            using (FakePhone phone = new FakePhone(changes.Add))
+            {
+                phone.Pair("type", "welcome");
+                phone.Client.Client.Shutdown(SocketShutdown.Send);
+                phone.Send("type", "ping");
+                Assert.Null(NextChange());
+                Assert.False(phone.Session.Alive);
             }
         }
 

@@ -12,6 +12,10 @@ namespace JaldeRix.Tests
         private readonly TcpClient tcp;
         private readonly NetworkStream s;
         private uint seq;
+        /// <summary>
+        /// The seq number of the last RET_SUBMIT that Ret read.
+        /// </summary>
+        public uint RetSeq;
 
         public UsbIpClient(int port)
         {
@@ -55,8 +59,18 @@ namespace JaldeRix.Tests
         {
             byte[] h = Read(48);
             Assert.Equal(3u, BeAt(h, 0));
+            RetSeq = BeAt(h, 4);
             Assert.Equal(0u, BeAt(h, 20));
             return dataIn ? Read((int)BeAt(h, 24)) : new byte[0];
+        }
+
+        /// <summary>
+        /// Sends UNLINK for the URB with the given seq number and checks the RET_UNLINK.
+        /// </summary>
+        public void Unlink(uint target)
+        {
+            Write(Be(2), Be(++seq), Be(0x10002), Be(0), Be(0), Be(target), new byte[24]);
+            Assert.Equal(4u, BeAt(Read(48), 0));
         }
 
         public byte[] Control(string setupHex)

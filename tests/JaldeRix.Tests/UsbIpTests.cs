@@ -136,11 +136,13 @@ namespace JaldeRix.Tests
         public void CardLeavingCompletesParkedInterrupt()
         {
             Tap();
-            // An earlier connection's interrupt loop must not take this one's notification.
-            Import().Dispose();
+            // An earlier connection's interrupt loop must not take this one's notifications; this
+            // one learns of the card from SET_CONFIGURATION, as a host's does.
+            using (Import()) Thread.Sleep(300);
             Thread.Sleep(400);
             using (UsbIpClient c = Import())
             {
+                c.Control("0009010000000000");
                 c.Submit(3, 1, 2, null, null);
                 Assert.Equal("5003", PhoneSession.Hex(c.Ret(true)));
                 PowerOn(c);
@@ -149,6 +151,41 @@ namespace JaldeRix.Tests
                 Assert.Equal("5002", PhoneSession.Hex(c.Ret(true)));
                 c.Ccid("6F07000000000300000000A4040002A000");
                 Assert.Equal("8000000000000342FE00", c.ReplyHex());
+            }
+        }
+
+        [Fact]
+        public void UnlinkedBulkInUrbTakesNoReply()
+        {
+            Tap();
+            using (UsbIpClient c = Import())
+            {
+                c.Submit(2, 1, 271, null, null);
+                c.Unlink(1);
+                PowerOn(c);
+                Assert.Equal(4u, c.RetSeq);
+            }
+        }
+
+        [Fact]
+        public void RepliesForADroppedConnectionGoNowhere()
+        {
+            Tap();
+            using (UsbIpClient c = Import())
+            {
+                c.Ccid("62000000000007000000");
+                c.Ccid("62000000000008000000");
+            }
+            Dictionary<string, object> first = phone.Read("request"), second = phone.Read("request");
+            Thread.Sleep(400);
+            // Answered after the close, then after a new import.
+            phone.Send("type", "reply", "id", first["id"], "card", "t1", "ok", true, "data", "");
+            Thread.Sleep(200);
+            using (UsbIpClient c = Import())
+            {
+                phone.Send("type", "reply", "id", second["id"], "card", "t1", "ok", true, "data", "");
+                Thread.Sleep(200);
+                PowerOn(c);
             }
         }
 
