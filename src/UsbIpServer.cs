@@ -166,14 +166,14 @@ namespace JaldeRix
             cfg.AddRange(new byte[]{9,4,0,0,3,0x0B,0,0,0});
             // The 54-byte class-specific block is filled with little-endian values via
             // CcidDevice.WriteU32; untouched bytes stay zero.
-            byte[] hdr = new byte[54];
-            hdr[0]=54; hdr[1]=0x21; hdr[2]=0x10; hdr[3]=0x01;
-            hdr[4]=0; hdr[5]=1; CcidDevice.WriteU32(hdr,6,2); CcidDevice.WriteU32(hdr,10,4000);
-            CcidDevice.WriteU32(hdr,14,4000); CcidDevice.WriteU32(hdr,19,0x2A00);
-            CcidDevice.WriteU32(hdr,23,0x2A00); CcidDevice.WriteU32(hdr,28,254);
-            CcidDevice.WriteU32(hdr,40,0x0204BA); CcidDevice.WriteU32(hdr,44,0x010F);
-            hdr[53]=1;
-            cfg.AddRange(hdr);
+            byte[] classDesc = new byte[54];
+            classDesc[0]=54; classDesc[1]=0x21; classDesc[2]=0x10; classDesc[3]=0x01;
+            classDesc[4]=0; classDesc[5]=1; CcidDevice.WriteU32(classDesc,6,2); CcidDevice.WriteU32(classDesc,10,4000);
+            CcidDevice.WriteU32(classDesc,14,4000); CcidDevice.WriteU32(classDesc,19,0x2A00);
+            CcidDevice.WriteU32(classDesc,23,0x2A00); CcidDevice.WriteU32(classDesc,28,254);
+            CcidDevice.WriteU32(classDesc,40,0x0204BA); CcidDevice.WriteU32(classDesc,44,0x010F);
+            classDesc[53]=1;
+            cfg.AddRange(classDesc);
             cfg.AddRange(new byte[]{7,5,1,2,64,0,0});
             cfg.AddRange(new byte[]{7,5,0x82,2,64,0,0});
             cfg.AddRange(new byte[]{7,5,0x83,3,2,0,16});
