@@ -466,7 +466,6 @@ namespace JaldeRix
         {
             byte bm = setup[0], req = setup[1];
             ushort val = (ushort)(setup[2] | (setup[3] << 8));
-            ushort idx = (ushort)(setup[4] | (setup[5] << 8));
             int wLen = setup[6] | (setup[7] << 8);
             byte[] resp = null;
             uint status = 0;
